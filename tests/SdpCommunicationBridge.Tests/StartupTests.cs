@@ -34,7 +34,8 @@ namespace SdpCommunicationBridge.Tests
         }
 
         /// <summary>
-        /// Runs a call with standard error captured, where the stand-in writes each SPI transfer.
+        /// Runs a call with standard error captured, where the stand-in writes each SPI transfer,
+        /// and gives the transfers as "word size bits data".
         /// </summary>
         static async Task<(OutClass result, string[] transfers)> callCapturingSpi(string functionName, string data)
         {
@@ -44,7 +45,7 @@ namespace SdpCommunicationBridge.Tests
             try
             {
                 OutClass result = await call(bridge, functionName, data);
-                return (result, captured.ToString().Split('\n').Where(line => line.Contains("spi")).ToArray());
+                return (result, captured.ToString().Split('\n').Where(line => line.Contains("spi")).Select(line => line.Split(": ")[1].Trim()).ToArray());
             }
             finally
             {
@@ -88,7 +89,7 @@ namespace SdpCommunicationBridge.Tests
             var (result, transfers) = await callCapturingSpi("writeProgLength", "1A2B,0A1B2C3D4E5F");
 
             Assert.Equal("1A2B,0A1B2C3D4E5F", result.writeData);
-            Assert.Equal(new[] { "16 bits 1A2B", "48 bits 0A1B2C3D4E5F" }, transfers.Select(line => line.Split(": ")[1].Trim()));
+            Assert.Equal(new[] { "16 bits 1A2B", "48 bits 0A1B2C3D4E5F" }, transfers);
         }
 
         [Fact]
@@ -98,7 +99,7 @@ namespace SdpCommunicationBridge.Tests
             var (result, transfers) = await callCapturingSpi("readProgLength", "0A1B0002,0A1B0001");
 
             Assert.Equal(new[] { "0A1B000200000000", "0A1B00010000" }, result.readDataString);
-            Assert.Equal(new[] { "64 bits 0A1B000200000000", "48 bits 0A1B00010000" }, transfers.Select(line => line.Split(": ")[1].Trim()));
+            Assert.Equal(new[] { "64 bits 0A1B000200000000", "48 bits 0A1B00010000" }, transfers);
         }
 
         [Fact]
