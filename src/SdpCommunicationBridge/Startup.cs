@@ -448,7 +448,7 @@ namespace SdpCommunicationBridge
                         // becomes "0A1B000200000000". Each frame needs at least 8 hex characters,
                         // or Substring throws.
                         int delay = (Convert.ToInt32(readArrayInput[i].Substring(4, 4), 16));
-                        readArrayInput[i] += "0000".PadRight(delay * 4, '0');
+                        readArrayInput[i] += string.Empty.PadRight(delay * 4, '0');
 
                         byte[] writeByteDataArray = Enumerable.Range(0, readArrayInput[i].Length)
                             .Where(x => x % 2 == 0)

@@ -96,10 +96,10 @@ namespace SdpCommunicationBridge.Tests
         public async Task ReadProgLengthPadsEachFrameForItsDelay()
         {
             await call(bridge, "connect", Config);
-            var (result, transfers) = await callCapturingSpi("readProgLength", "0A1B0002,0A1B0001");
+            var (result, transfers) = await callCapturingSpi("readProgLength", "0A1B0002,0A1B0001,0A1B0000");
 
-            Assert.Equal(new[] { "0A1B000200000000", "0A1B00010000" }, result.readDataString);
-            Assert.Equal(new[] { "64 bits 0A1B000200000000", "48 bits 0A1B00010000" }, transfers);
+            Assert.Equal(new[] { "0A1B000200000000", "0A1B00010000", "0A1B0000" }, result.readDataString);
+            Assert.Equal(new[] { "64 bits 0A1B000200000000", "48 bits 0A1B00010000", "32 bits 0A1B0000" }, transfers);
         }
 
         [Fact]
