@@ -366,10 +366,10 @@ namespace SdpCommunicationBridge
                         }
                         catch (Exception ex)
                         {
-                            // Exceptions from finishing the dialog are only written to the
-                            // console, so the caller receives op.connected unset instead of an
-                            // error.
+                            // Exceptions from finishing the dialog are written to the console and
+                            // passed on to the caller.
                             Console.WriteLine("Throwing an exception: {0}", ex);
+                            throw;
                         }
                         finally
                         {
