@@ -314,7 +314,7 @@ namespace SdpCommunicationBridge
                         // Polls the device list at most 10 times with no delay between polls. Any
                         // non-empty serial list is taken as ready, and the first entry (id 0) is
                         // chosen.
-                        while (connected_dialog_list_ready != (bool)true && timeout_count != 10)
+                        while (connected_dialog_list_ready != true && timeout_count != 10)
                         {
                             timeout_count++;
                             SdpManager.connectUsrDialogList(out connected_dialog_list_ready,
@@ -342,7 +342,7 @@ namespace SdpCommunicationBridge
                             // branch.
                             SdpManager.connectUsrDialog(out sdpBase);
 
-                            if (connected_dialog_list_ready == (bool)true)
+                            if (connected_dialog_list_ready == true)
                             {
                                 sdpBase.newSpi(connector, slaveSelect, wordSize, clockPolarity, clockPhase, lsbFirst, sclkFrequency, frameFrequency, out spi);
                                 sdpBase.newSpi(connector, slaveSelect, 48, clockPolarity, clockPhase, lsbFirst, sclkFrequency, frameFrequency, out spiRead);
