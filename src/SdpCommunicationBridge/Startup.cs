@@ -75,8 +75,7 @@ namespace SdpCommunicationBridge
                 byte wd_in = 0x01;      // gpio-pin_1
                 gpio.configInput(wd_in);
 
-                ThreadStart threadref = new ThreadStart(watchDogDataService);
-                watchDogServiceThread = new Thread(threadref);
+                watchDogServiceThread = new Thread(watchDogDataService);
                 // Highest priority keeps the 50 ms toggle period regular while other work is
                 // running.
                 watchDogServiceThread.Priority = ThreadPriority.Highest;
@@ -119,14 +118,12 @@ namespace SdpCommunicationBridge
             }
         }
 
-        public async Task<object> Invoke(dynamic inputObject)
+        public async Task<object> Invoke(dynamic input)
         {
             // Create an output class instance which will be used to return values to the caller
             OutClass op = new OutClass();
             // functionName picks the operation. Unknown names fall to default and return only the
             // echoed name.
-            dynamic input = inputObject;
-
             // Select the required function
             requiredFunction = input.functionName;
 
